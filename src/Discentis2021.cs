@@ -98,7 +98,8 @@ namespace BoschCom
             SuccessEvent(1);
             m_nPhase = 2;
             // Subscribed before the device connect, but the handler drops every list until the
-            // login has set phase 4.
+            // login has set phase 4. A failed Start leaves it subscribed, so it is dropped first.
+            MainWindowsApi.ControlSpeaker.SpeakersListChanged -= OnSpeakersListChanged;
             MainWindowsApi.ControlSpeaker.SpeakersListChanged += OnSpeakersListChanged;
             IDeviceApi device = MainWindowsApi.Device;
 
