@@ -68,7 +68,7 @@ namespace Bosch.Dcnm.Interfaces.Api
         public Task AuthenticateUserAsync(string user, string password, Action<Task<bool>> callback)
         {
             return MainWindowsApi.Later.StartNew(() => IsOpen && accounts.TryGetValue(user, out var known) && known == password)
-                .ContinueWith(callback);
+                .ContinueWith(callback, MainWindowsApi.Later.Scheduler);
         }
     }
 
