@@ -155,9 +155,8 @@ namespace BoschCom
             api.AuthenticateUserAsync(m_user, m_password, 
                 (t) =>
                 {
-                    // Reading Result on a faulted or cancelled task throws inside this callback,
-                    // so onLogin is not reached and the phase stays at 3.
-                    onLogin(t.Result);
+                    // A faulted or cancelled login fails as a refused one does.
+                    onLogin(!t.IsFaulted && !t.IsCanceled && t.Result);
                 }
                 );
         }

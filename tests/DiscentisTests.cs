@@ -97,6 +97,11 @@ public class DiscentisTests : IDisposable
         WaitFor("Error 3 ERROR Login");
         await MainWindowsApi.ControlSpeaker.SetSpeakers("X");
         Assert.False(MainWindowsApi.Base.IsOpen);
+        // A login that faults (the stand-in's account lookup throws on a null user) fails the same way.
+        lock (log) log.Clear();
+        discentis.Start(null, "pwd");
+        WaitFor("Error 3 ERROR Login");
+        await MainWindowsApi.ControlSpeaker.SetSpeakers();
         Login();
         await MainWindowsApi.ControlSpeaker.SetSpeakers("A");
         Assert.Equal(new[] { "Microphone A," }, Events("Microphone"));
