@@ -133,11 +133,7 @@ namespace BoschCom
 
             IApi api = MainWindowsApi.Base;
             IDeviceApi device = MainWindowsApi.Device;
-            // Only handlers subscribed on ConnectionStateChanged are detached from
-            // OpenStateChanged here, so after a successful connect the device handler stays
-            // attached; the m_nPhase != 2 check above is what stops a later connection change from
-            // re-running login.
-            device.OpenStateChanged -= OnDeviceConnectionStateChanged;
+            device.ConnectionStateChanged -= OnDeviceConnectionStateChanged;
             if (!IsConnected)
             {
                 api.CloseAsync(null);
@@ -221,7 +217,7 @@ namespace BoschCom
         {
             IApi api = MainWindowsApi.Base;
             IDeviceApi device = MainWindowsApi.Device;
-            device.OpenStateChanged -= OnDeviceConnectionStateChanged;
+            device.ConnectionStateChanged -= OnDeviceConnectionStateChanged;
             MainWindowsApi.ControlSpeaker.SpeakersListChanged -= OnSpeakersListChanged;
             api.CloseAsync(null);
             m_nPhase = 0;
