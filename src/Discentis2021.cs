@@ -16,19 +16,19 @@ namespace BoschCom
         /// <summary>
         /// Each event is exposed to COM through the method with the same name on IDiscentisEvent.
         /// </summary>
-        public event EventTarget1 ErrorEvent;
-        public event EventTarget2 SuccessEvent;
-        public event EventTarget3 MicrophoneEvent;
-        public event EventTarget4 InfoEvent;
+        public event ErrorEventHandler ErrorEvent;
+        public event SuccessEventHandler SuccessEvent;
+        public event MicrophoneEventHandler MicrophoneEvent;
+        public event InfoEventHandler InfoEvent;
 
         [ComVisible(false)]
-        public delegate void EventTarget1(int nPhase, String msg);
+        public delegate void ErrorEventHandler(int nPhase, String msg);
         [ComVisible(false)]
-        public delegate void EventTarget2(int nPhase);
+        public delegate void SuccessEventHandler(int nPhase);
         [ComVisible(false)]
-        public delegate void EventTarget3(String msg);
+        public delegate void MicrophoneEventHandler(String msg);
         [ComVisible(false)]
-        public delegate void EventTarget4(String msg);
+        public delegate void InfoEventHandler(String msg);
 
         int m_nLoopCounter = 0;
 
