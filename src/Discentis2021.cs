@@ -244,7 +244,7 @@ namespace BoschCom
         [DispId(1)]
         void ErrorEvent(int nPhase, String msg);
         [DispId(2)]
-        void SuccessEvent(int nTimerCounter);
+        void SuccessEvent(int nPhase);
         [DispId(3)]
         void MicrophoneEvent(String msg);
         [DispId(4)]
