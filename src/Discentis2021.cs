@@ -118,7 +118,7 @@ namespace BoschCom
                 ProcessDeviceConnectionStateChanged(true);
                 return;
             }
-            device.ConnectionStateChanged += OnDeviceConnectionStateChanged; ;
+            device.ConnectionStateChanged += OnDeviceConnectionStateChanged;
             device.ConnectAsDeviceAsync("DalnotixBoschDiscendis",null);
         }
 
@@ -203,8 +203,6 @@ namespace BoschCom
 
         public void Stop()
         {
-            IApi api = MainWindowsApi.Base;
-            IDeviceApi device = MainWindowsApi.Device;
             // Stop leaves the API open and the device connected; only CloseApi closes the API.
             MainWindowsApi.ControlSpeaker.SpeakersListChanged -= OnSpeakersListChanged;
             m_nPhase = 0;
